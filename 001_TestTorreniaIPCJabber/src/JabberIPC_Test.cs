@@ -74,13 +74,13 @@ namespace Test___Torrenia.IPC.Jabber
 		public void SendInt()
 		{
 			// The int is passed by value; the struct test below sends a whole value type instead.
-			m_client.SendMessage(debugAccount, 123);
+			m_client.SendOneWayMessage(debugAccount, 123);
 		}
 
 		[TestMethod]
 		public void SendArrayOfInt()
 		{
-			m_client.SendMessage(debugAccount, new int[] { 1, 2, 3 });
+			m_client.SendOneWayMessage(debugAccount, new int[] { 1, 2, 3 });
 		}
 
 		[TestMethod]
@@ -89,14 +89,14 @@ namespace Test___Torrenia.IPC.Jabber
 			// TestStruct and TestClass are private nested types, so SendMessage reaches them only
 			// as values passed in.
 			TestStruct test = new TestStruct { One="One", Two=2 };
-			m_client.SendMessage(debugAccount, test);
+			m_client.SendOneWayMessage(debugAccount, test);
 		}
 
 		[TestMethod]
 		public void SendClass()
 		{
 			TestClass test = new TestClass { A="A", B=1 };
-			m_client.SendMessage(debugAccount, test);
+			m_client.SendOneWayMessage(debugAccount, test);
 		}
 	}
 }

@@ -81,7 +81,7 @@ namespace Torrenia.IPC.Jabber
 
         public void SendOneWayMessage(string to, object content)
         {
-            string str = JavaScriptConvert.SerializeObject(content);
+            string str = JsonConvert.SerializeObject(content);
 
             // A bare name gets the host appended, so "bob" becomes "bob@" plus the host.
             if (!to.Contains("@"))
@@ -105,7 +105,7 @@ namespace Torrenia.IPC.Jabber
             // The doubled braces give literal braces, so the body is "{guid}||json": 38 characters
             // of handle, 2 of separator, then the JSON.
             string str = String.Format("{{{0}}}||{1}",
-                handle, JavaScriptConvert.SerializeObject(content));
+                handle, JsonConvert.SerializeObject(content));
 
             if (!to.Contains("@"))
                 to = to + "@" + this._host;
@@ -131,7 +131,7 @@ namespace Torrenia.IPC.Jabber
 
             _responses.Remove(handle);
 
-            return JavaScriptConvert.DeserializeObject<T>(response);
+            return JsonConvert.DeserializeObject<T>(response);
         }
 
         void jabberClient_OnMessage(object sender, Message msg)
@@ -177,7 +177,7 @@ namespace Torrenia.IPC.Jabber
                 {
                     try
                     {
-                        object objContent = JavaScriptConvert.DeserializeObject(msg.Body);
+                        object objContent = JsonConvert.DeserializeObject(msg.Body);
                         OnMessage(msg.From.User, msg.From.Resource, objContent);
                     }
                     catch {}
