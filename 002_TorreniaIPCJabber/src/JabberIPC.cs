@@ -39,6 +39,12 @@ namespace Torrenia.IPC.Jabber
 
             _jabberClient.OnError += new ErrorHandler(jabberClient_OnError);
 
+            _handles = new Dictionary<Guid, AutoResetEvent>();
+            _responses = new Dictionary<Guid, String>();
+            _peers = new Dictionary<Guid, String>();
+
+            _aur = new AutoResetEvent(false);
+
             // Login is tried first. On an authorization failure the account is registered and
             // opened again, and if registration also fails the original authorization exception is
             // rethrown.
@@ -59,11 +65,6 @@ namespace Torrenia.IPC.Jabber
                 }
             }
 
-            _handles = new Dictionary<Guid, AutoResetEvent>();
-            _responses = new Dictionary<Guid, String>();
-            _peers = new Dictionary<Guid, String>();
-
-            _aur = new AutoResetEvent(false);
             // The constructor blocks until login, registration or one of their errors signals the
             // event.
             _aur.WaitOne();
