@@ -97,12 +97,14 @@ namespace agsXMPP
 
         public void Close()
         {
+            if (_tcp == null)
+                return;
             try
             {
-                _tcp?.GetStream().Write(Encoding.UTF8.GetBytes("</stream:stream>"));
+                Write("</stream:stream>");
             }
             catch (Exception) { }
-            _tcp?.Close();
+            _tcp.Close();
         }
 
         private void Listen()
@@ -149,9 +151,13 @@ namespace agsXMPP
             throw new IOException("The server ended the stream");
         }
 
-        private void Write(object data)
+        private void Write(XElement stanza)
         {
-            string text = data is XElement x ? x.ToString(SaveOptions.DisableFormatting) : (string)data;
+            Write(stanza.ToString(SaveOptions.DisableFormatting));
+        }
+
+        private void Write(string text)
+        {
             lock (this)
                 _tcp.GetStream().Write(Encoding.UTF8.GetBytes(text));
         }
