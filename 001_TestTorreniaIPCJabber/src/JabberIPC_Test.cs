@@ -5,8 +5,8 @@ using Torrenia.IPC.Jabber;
 namespace Test___Torrenia.IPC.Jabber
 {
 	/// <summary>
-	/// Each test only checks that SendMessage completes without throwing; nothing asserts what the
-	/// debug account receives.
+	/// Each test only checks that SendOneWayMessage completes without throwing; nothing asserts what
+	/// the debug account receives.
 	/// </summary>
 	[TestClassAttribute]
 	public class JabberIPC_Test
@@ -86,8 +86,8 @@ namespace Test___Torrenia.IPC.Jabber
 		[TestMethod]
 		public void SendStruct()
 		{
-			// TestStruct and TestClass are private nested types, so SendMessage reaches them only
-			// as values passed in.
+			// TestStruct and TestClass are private nested types, so SendOneWayMessage reaches them
+			// only as values passed in.
 			TestStruct test = new TestStruct { One="One", Two=2 };
 			m_client.SendOneWayMessage(debugAccount, test);
 		}
