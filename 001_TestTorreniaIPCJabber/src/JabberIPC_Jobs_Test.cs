@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Xml.Linq;
 using agsXMPP;
 using agsXMPP.protocol.client;
 using Microsoft.VisualStudio.TestTools.UnitTesting;
@@ -86,19 +87,23 @@ namespace Test___Torrenia.IPC.Jabber
 		[TestMethod]
 		public void OnMessageIsRaisedOnlyForJsonBodies()
 		{
-			string receiver = NewUser();
+			string receiver = NewUser(), to = receiver + "@" + host;
 			var b = new JabberIPC(host, receiver, "secret");
 			var contents = new List<object>();
-			var json = new AutoResetEvent(false);
-			b.OnMessage += (user, resource, content) => { contents.Add(content); json.Set(); };
+			var raised = new CountdownEvent(2);
+			b.OnMessage += (user, resource, content) => { contents.Add(content); raised.Signal(); };
 
 			var sender = Peer(NewUser(), false);
-			sender.Send(new Message(receiver + "@" + host, MessageType.chat, "plain text"));
-			sender.Send(new Message(receiver + "@" + host, MessageType.chat, "[1]"));
+			sender.Send(new Message(to, MessageType.chat, "plain text"));
+			// A chat message without a body, such as a typing notification.
+			sender.Send(new Message(new XElement("message", new XAttribute("to", to), new XAttribute("type", "chat"))));
+			// A request raises its JSON without the handle.
+			sender.Send(new Message(to, MessageType.chat, "{" + Guid.NewGuid() + "}||[1]"));
+			sender.Send(new Message(to, MessageType.chat, "[2]"));
 
-			Assert.IsTrue(json.WaitOne(timeout));
-			Assert.AreEqual(1, contents.Count);
-			Assert.IsInstanceOfType<JArray>(contents[0]);
+			Assert.IsTrue(raised.Wait(timeout));
+			Assert.AreEqual(1, (int)((JArray)contents[0])[0]);
+			Assert.AreEqual(2, (int)((JArray)contents[1])[0]);
 		}
 	}
 }

@@ -137,7 +137,8 @@ namespace Torrenia.IPC.Jabber
 
         void jabberClient_OnMessage(object sender, Message msg)
         {
-            if (msg.Type == MessageType.chat || msg.Type == MessageType.groupchat)
+            // A chat message without a body, such as a typing notification, has nothing to raise.
+            if ((msg.Type == MessageType.chat || msg.Type == MessageType.groupchat) && msg.Body != null)
             {
                 string content = msg.Body;
 
@@ -174,11 +175,12 @@ namespace Torrenia.IPC.Jabber
 
                 // Every chat message is raised, including replies. Bodies that do not deserialize
                 // as JSON are dropped by the empty catch.
+                // A request or a reply raises its JSON without the handle.
                 if (OnMessage != null)
                 {
                     try
                     {
-                        object objContent = JsonConvert.DeserializeObject(msg.Body);
+                        object objContent = JsonConvert.DeserializeObject(content);
                         OnMessage(msg.From.User, msg.From.Resource, objContent);
                     }
                     catch {}
