@@ -115,22 +115,30 @@ namespace Torrenia.IPC.Jabber
 
             var aur = new AutoResetEvent(false);
             // The bare JID is stored so a reply from any resource of the addressee matches.
-            _peers.Add(handle, new Jid(to).Bare);
-            _handles.Add(handle, aur);
+            // The receive thread uses the three tables too, so each use of them locks _handles.
+            lock (_handles)
+            {
+                _peers.Add(handle, new Jid(to).Bare);
+                _handles.Add(handle, aur);
+            }
 
             _jabberClient.Send(msg);
 
             // This blocks until the matching reply arrives and has no timeout.
             aur.WaitOne();
 
-            _handles.Remove(handle);
-            _peers.Remove(handle);
+            string response;
+            lock (_handles)
+            {
+                _handles.Remove(handle);
+                _peers.Remove(handle);
 
-            // The reply was stored before the handle was signalled, so it is present here.
-            string response = _responses[handle];
+                // The reply was stored before the handle was signalled, so it is present here.
+                response = _responses[handle];
 
 
-            _responses.Remove(handle);
+                _responses.Remove(handle);
+            }
 
             return JsonConvert.DeserializeObject<T>(response);
         }
@@ -162,15 +170,16 @@ namespace Torrenia.IPC.Jabber
                     string peer;
                     // A reply is accepted only for a pending handle, only from the bare JID the
                     // request went to (case-insensitive), and only once per handle.
-                    if (_peers.TryGetValue(handle, out peer)
-                        && msg.From != null
-                        && String.Equals(peer, msg.From.Bare, StringComparison.OrdinalIgnoreCase)
-                        && !_responses.ContainsKey(handle)
-                        && _handles.ContainsKey(handle))
-                    {
-                        _responses.Add(handle, content);
-                        _handles[handle].Set();
-                    }
+                    lock (_handles)
+                        if (_peers.TryGetValue(handle, out peer)
+                            && msg.From != null
+                            && String.Equals(peer, msg.From.Bare, StringComparison.OrdinalIgnoreCase)
+                            && !_responses.ContainsKey(handle)
+                            && _handles.ContainsKey(handle))
+                        {
+                            _responses.Add(handle, content);
+                            _handles[handle].Set();
+                        }
                 }
 
                 // Every chat message is raised, including replies. Bodies that do not deserialize
