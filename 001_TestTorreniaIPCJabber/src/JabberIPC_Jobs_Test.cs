@@ -82,6 +82,13 @@ namespace Test___Torrenia.IPC.Jabber
 			client.SendMessage<string>(echo, "text", value => called.SetResult(value));
 			Assert.IsTrue(called.Task.Wait(timeout));
 			Assert.AreEqual("text", called.Task.Result);
+
+			// The server bounces a request to a missing account: SendMessage throws, and the callback
+			// overload drops it.
+			string missing = NewUser();
+			client.SendMessage<int>(missing, 1, value => { });
+			var bounced = Task.Run(() => client.SendMessage<int>(missing, 1));
+			Assert.ThrowsExactly<AggregateException>(() => bounced.Wait(timeout));
 		}
 
 		[TestMethod]

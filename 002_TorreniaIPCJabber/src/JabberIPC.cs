@@ -96,7 +96,21 @@ namespace Torrenia.IPC.Jabber
         public void SendMessage<T>(string to, object content, Action<T> callback)
         {
             // The callback runs on a new thread, not the caller's.
-            new Thread(() => callback(this.SendMessage<T>(to, content))).Start();
+            // Where SendMessage throws (the request came back with an error) nothing there could
+            // catch it, so no callback is made.
+            new Thread(() =>
+            {
+                T reply;
+                try
+                {
+                    reply = this.SendMessage<T>(to, content);
+                }
+                catch (Exception)
+                {
+                    return;
+                }
+                callback(reply);
+            }).Start();
         }
 
         public T SendMessage<T>(string to, object content)
@@ -125,6 +139,7 @@ namespace Torrenia.IPC.Jabber
             _jabberClient.Send(msg);
 
             // This blocks until the matching reply arrives and has no timeout.
+            // An error from the peer releases it too.
             aur.WaitOne();
 
             string response;
@@ -134,11 +149,15 @@ namespace Torrenia.IPC.Jabber
                 _peers.Remove(handle);
 
                 // The reply was stored before the handle was signalled, so it is present here.
+                // An error from the peer stored null.
                 response = _responses[handle];
 
 
                 _responses.Remove(handle);
             }
+
+            if (response == null)
+                throw new Exception("The request to " + to + " came back with an error");
 
             return JsonConvert.DeserializeObject<T>(response);
         }
@@ -197,7 +216,19 @@ namespace Torrenia.IPC.Jabber
             }
             else if (msg.Type == MessageType.error)
             {
-                throw new Exception(msg.Body);
+                // An error (the server's bounce of a message to a missing account, say) is not
+                // thrown on the receive thread: it releases each request pending to its sender,
+                // with null for a reply, and SendMessage throws.
+                lock (_handles)
+                    foreach (KeyValuePair<Guid, String> pending in _peers)
+                        if (msg.From != null
+                            && String.Equals(pending.Value, msg.From.Bare,
+                                StringComparison.OrdinalIgnoreCase)
+                            && !_responses.ContainsKey(pending.Key))
+                        {
+                            _responses.Add(pending.Key, null);
+                            _handles[pending.Key].Set();
+                        }
             }
         }
 
