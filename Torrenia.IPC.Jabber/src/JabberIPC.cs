@@ -214,16 +214,14 @@ namespace Torrenia.IPC.Jabber
                     catch {}
                 }
             }
-            else if (msg.Type == MessageType.error)
+            else if (msg.Type == MessageType.error && msg.From != null)
             {
                 // An error (the server's bounce of a message to a missing account, say) is not
                 // thrown on the receive thread: it releases each request pending to its sender,
                 // with null for a reply, and SendMessage throws.
                 lock (_handles)
                     foreach (KeyValuePair<Guid, String> pending in _peers)
-                        if (msg.From != null
-                            && String.Equals(pending.Value, msg.From.Bare,
-                                StringComparison.OrdinalIgnoreCase)
+                        if (String.Equals(pending.Value, msg.From.Bare, StringComparison.OrdinalIgnoreCase)
                             && !_responses.ContainsKey(pending.Key))
                         {
                             _responses.Add(pending.Key, null);
